@@ -35,6 +35,6 @@ namespace C1.Licensing.LicensingSystems.SA2
         /// Embedded quotes are removed rather than escaped, so a value can never end the quoted
         /// argument early.
         /// </summary>
-        private static string QuoteArgument(string value) => "\"" + value.Replace("\"", string.Empty) + "\"";
+        internal static string QuoteArgument(string value) => "\"" + value.Replace("\"", string.Empty) + "\"";
     }
 }

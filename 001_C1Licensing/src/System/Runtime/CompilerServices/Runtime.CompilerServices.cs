@@ -3,8 +3,23 @@ using System.Diagnostics.CodeAnalysis;
 namespace System.Runtime.CompilerServices
 {
     [ExcludeFromCodeCoverage]
+    [AttributeUsage(AttributeTargets.All, AllowMultiple = true, Inherited = false)]
+    internal sealed class CompilerFeatureRequiredAttribute : Attribute
+    {
+        public string FeatureName { get; }
+
+        public CompilerFeatureRequiredAttribute(string featureName)
+        {
+            FeatureName = featureName;
+        }
+    }
+
+    [ExcludeFromCodeCoverage]
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct, Inherited = false, AllowMultiple = false)]
     internal sealed class InterpolatedStringHandlerAttribute : Attribute;
+
+    [ExcludeFromCodeCoverage]
+    internal static class IsExternalInit;
 
     [ExcludeFromCodeCoverage]
     [AttributeUsage(AttributeTargets.Method, Inherited = false)]
