@@ -11,6 +11,29 @@ namespace C1Licensing.Tests
 {
     public class SA2LicenseServiceTests
     {
+        private static SA2Config Options(string executable, string productGuid) =>
+            new SA2Config { Executable = executable, Key = "123456-000000-0000-ABCDEF", ProductGuid = productGuid };
+
+        [Fact]
+        public void Activate_IsRefusedByTheTool_AndNeedsAProductGuid()
+        {
+            var result = new LicenseService(Options(StandIns.Sa2Tool, Guid.NewGuid().ToString())).Activate();
+
+            Assert.False(result.Success);
+            Assert.Contains("Activation of key 123456-000000-0000-ABCDEF", result.Output);
+            Assert.Equal("Product Guid not specified", new LicenseService(Options("/no/such/tool", " ")).Activate().Error);
+        }
+
+        [Fact]
+        public void Register_SucceedsForAGoodGuid_AndFailsForABadOneOrABlankExecutable()
+        {
+            var guid = Guid.NewGuid().ToString();
+
+            Assert.Contains($"Product {guid} was registered.", new LicenseService(Options(StandIns.Sa2Tool, guid)).Register().Output);
+            Assert.False(new LicenseService(Options(StandIns.Sa2Tool, "not-a-guid")).Register().Success);
+            Assert.Equal("Executable not specified", new LicenseService(Options(" ", guid)).Register().Error);
+        }
+
         [Fact]
         public void IsLicenseValid_NeedsEveryRequiredFileUnderBasePath()
         {

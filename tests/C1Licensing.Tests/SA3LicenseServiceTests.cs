@@ -22,6 +22,51 @@ namespace C1Licensing.Tests
             SA3TrialLicenseFileName = "trial.license"
         };
 
+        private static ProductType Product(string code, string guid) => new ProductType { Name = $"Studio \"{code}\"", Guid = guid, Code = code };
+
+        [Fact]
+        public void Activate_IsRefusedByTheTool()
+        {
+            var result = new LicenseService(new SA3Config { Executable = StandIns.Sa3Client, Key = "C1S1234567890123456789" }).Activate();
+
+            Assert.False(result.Success);
+            Assert.Contains("Activation of key C1S1234567890123456789 failed", result.Output);
+        }
+
+        [Fact]
+        public void Activate_WithABlankKeyOrExecutable_FailsWithoutStartingATool()
+        {
+            Assert.Equal("License key not specified", new LicenseService(new SA3Config { Executable = "/no/such/tool", Key = " " }).Activate().Error);
+            Assert.Equal("Executable not specified", new LicenseService(new SA3Config { Executable = "", Key = "C1S1234567890123456789" }).Activate().Error);
+        }
+
+        [Fact]
+        public void Register_AddsEveryProduct_AndReturnsTheFirstFailure()
+        {
+            var products = new Dictionary<string, ProductType>
+            {
+                ["C1S"] = Product("C1S", Guid.NewGuid().ToString()),
+                ["C1W"] = Product("C1W", Guid.NewGuid().ToString())
+            };
+            var options = new SA3Config { Executable = StandIns.Sa3Client, EvalKey = "EVAL-KEY", Products = products };
+
+            Assert.True(new LicenseService(options).Register().Success);
+            products["BAD"] = Product("BAD", "not-a-guid");
+            products["BAD2"] = Product("BAD2", "also-not-a-guid");
+            var failure = new LicenseService(options).Register();
+            Assert.False(failure.Success);
+            Assert.Contains("Product BAD: 'not-a-guid' is not a valid guid.", failure.Error);
+        }
+
+        [Fact]
+        public void Register_WithoutProductsOrEvalKey_FailsWithItsMessage()
+        {
+            var products = new Dictionary<string, ProductType> { ["C1S"] = Product("C1S", Guid.NewGuid().ToString()) };
+
+            Assert.Equal("Products must be provided", new LicenseService(new SA3Config { Executable = "/no/such/tool", EvalKey = "EVAL-KEY" }).Register().Error);
+            Assert.Equal("Evaluation key not specified", new LicenseService(new SA3Config { Executable = "/no/such/tool", Products = products }).Register().Error);
+        }
+
         [Fact]
         public void IsLicenseInstalled_FindsTheKeyFileOrTheTypePrefixedOne_InAnyCase_AndSkipsTheTrialFile()
         {
