@@ -25,8 +25,8 @@ namespace DataUsageExample
 
         private static readonly Dictionary<string, string> ProductNames = new Dictionary<string, string>
         {
-            ["C1S-ENT"] = "Studio Enterprise",
-            ["C1W-PRO"] = "WinForms Pro"
+            ["C1S-ENT"] = "Charts Suite",
+            ["GRD-PRO"] = "Grid Pro"
         };
 
         private static async Task Main(string[] args)
@@ -43,7 +43,7 @@ namespace DataUsageExample
                 Activities = new List<ActivitySchema>
                 {
                     new ActivitySchema { Action = "Installed", ProductSKU = "C1S-ENT", ProductVersion = "2025.1", Framework = "net8.0", Status = "Success" },
-                    new ActivitySchema { Action = "Installed", ProductSKU = "C1W-PRO", ProductVersion = "2025.1", Framework = "net48", Status = "Success" },
+                    new ActivitySchema { Action = "Installed", ProductSKU = "GRD-PRO", ProductVersion = "2025.1", Framework = "net48", Status = "Success" },
                     new ActivitySchema { Action = "Installed", ProductSKU = "C1S-ENT", ProductVersion = "2025.1", Framework = "net9.0", Status = "Success" },
                     new ActivitySchema { Action = "Repaired", ProductSKU = "C1S-ENT", ProductVersion = "2025.1", Framework = "net8.0", Status = "Success" }
                 }

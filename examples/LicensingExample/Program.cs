@@ -21,10 +21,10 @@ namespace LicensingExample
             var key = args[0];
             var sa2Directory = args[1];
             var sa3Directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SA3");
-            var licenseTypes = new List<string> { "Studio" };
+            var licenseTypes = new List<string> { "Charts" };
             var product = new ProductType
             {
-                Name = "Studio Enterprise",
+                Name = "Charts Suite",
                 Guid = "6f1c2e4a-0b7d-4b1e-9a53-2c4f5e6d7a8b",
                 Code = "C1S",
                 Version = "2024,2",

@@ -13,14 +13,14 @@ namespace C1DataUsageCommon.Tests
         [Fact]
         public async Task Rows_BecomeAWorkbookWithTheHeaderAndTheValues()
         {
-            var rows = new[] { new SkuInstallationCount { ProductName = "FlexGrid", SkuCode = "SKU-1", InstallationCount = 3 } };
+            var rows = new[] { new SkuInstallationCount { ProductName = "Grid Pro", SkuCode = "SKU-1", InstallationCount = 3 } };
 
             var bytes = await new ExcelWriter().WriteToMemoryAsync(rows);
 
             using var workbook = new XLWorkbook(new MemoryStream(bytes));
             var sheet = workbook.Worksheet("C1UserData");
             Assert.Equal(new[] { "ProductName", "SkuCode", "InstallationCount" }, new[] { sheet.Cell(1, 1).GetString(), sheet.Cell(1, 2).GetString(), sheet.Cell(1, 3).GetString() });
-            Assert.Equal("FlexGrid", sheet.Cell(2, 1).GetString());
+            Assert.Equal("Grid Pro", sheet.Cell(2, 1).GetString());
             Assert.Equal("SKU-1", sheet.Cell(2, 2).GetString());
             Assert.Equal(3, sheet.Cell(2, 3).GetValue<int>());
         }

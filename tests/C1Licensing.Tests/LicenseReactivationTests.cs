@@ -42,11 +42,11 @@ namespace C1Licensing.Tests
                 File.WriteAllText(Path.Combine(sa2Directory, guid, ".license"), file.Value);
             }
             guids.Add(new SerialKeyType { ProductGuid = Guid.NewGuid().ToString(), ProductName = "NoFolder" });
-            Directory.CreateDirectory(Path.Combine(sa3Directory, "Studio"));
-            File.WriteAllText(Path.Combine(sa3Directory, "Studio", "150000-000000-0000-000000.license"), "");
+            Directory.CreateDirectory(Path.Combine(sa3Directory, "Charts"));
+            File.WriteAllText(Path.Combine(sa3Directory, "Charts", "150000-000000-0000-000000.license"), "");
             var store = new LicenseReactivationStore();
 
-            new LicenseReactivationManager(store, guids, new List<string> { "Studio" }, sa3Directory, sa2Directory, "trial.license").CanReactivateLicense();
+            new LicenseReactivationManager(store, guids, new List<string> { "Charts" }, sa3Directory, sa2Directory, "trial.license").CanReactivateLicense();
 
             var product = Assert.Single(store.GetReactivableProducts());
             Assert.Equal(("Kept", "12XXXX-XXXXXX-XXXX-XXXXXX", "v2024.2", false), (product.ProductName, product.SerialKey, product.Version, product.IsExpired));

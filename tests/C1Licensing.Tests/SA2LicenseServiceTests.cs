@@ -38,8 +38,8 @@ namespace C1Licensing.Tests
         public void IsLicenseValid_NeedsEveryRequiredFileUnderBasePath()
         {
             var basePath = Sa3LicenseStore.NewTempFolder();
-            File.WriteAllText(Path.Combine(basePath, "C1.Win.dll"), "");
-            var service = new LicenseService(new SA2Config { BasePath = basePath, RequiredFiles = new List<string> { "C1.Win.dll", "sa2.lic" } });
+            File.WriteAllText(Path.Combine(basePath, "charts.dll"), "");
+            var service = new LicenseService(new SA2Config { BasePath = basePath, RequiredFiles = new List<string> { "charts.dll", "sa2.lic" } });
 
             Assert.True(service.IsLicenseInstalled());
             Assert.False(service.IsLicenseValid());

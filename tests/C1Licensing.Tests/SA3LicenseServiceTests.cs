@@ -17,12 +17,12 @@ namespace C1Licensing.Tests
         {
             Executable = "",
             Key = key,
-            LicenseTypes = new List<string> { "Studio" },
+            LicenseTypes = new List<string> { "Charts" },
             SA3LicenseDirectoryPath = directory,
             SA3TrialLicenseFileName = "trial.license"
         };
 
-        private static ProductType Product(string code, string guid) => new ProductType { Name = $"Studio \"{code}\"", Guid = guid, Code = code };
+        private static ProductType Product(string code, string guid) => new ProductType { Name = $"Charts Suite \"{code}\"", Guid = guid, Code = code };
 
         [Fact]
         public void Activate_IsRefusedByTheTool()
@@ -46,7 +46,7 @@ namespace C1Licensing.Tests
             var products = new Dictionary<string, ProductType>
             {
                 ["C1S"] = Product("C1S", Guid.NewGuid().ToString()),
-                ["C1W"] = Product("C1W", Guid.NewGuid().ToString())
+                ["CHS"] = Product("CHS", Guid.NewGuid().ToString())
             };
             var options = new SA3Config { Executable = StandIns.Sa3Client, EvalKey = "EVAL-KEY", Products = products };
 
@@ -71,9 +71,9 @@ namespace C1Licensing.Tests
         public void IsLicenseInstalled_FindsTheKeyFileOrTheTypePrefixedOne_InAnyCase_AndSkipsTheTrialFile()
         {
             var directory = Sa3LicenseStore.NewTempFolder();
-            Directory.CreateDirectory(Path.Combine(directory, "Studio"));
-            foreach (var name in new[] { "trial.license", "abc123.license", "studioXYZ789.license" })
-                File.WriteAllText(Path.Combine(directory, "Studio", name), "");
+            Directory.CreateDirectory(Path.Combine(directory, "Charts"));
+            foreach (var name in new[] { "trial.license", "abc123.license", "chartsXYZ789.license" })
+                File.WriteAllText(Path.Combine(directory, "Charts", name), "");
 
             Assert.True(new LicenseService(Options(directory, "ABC123")).IsLicenseInstalled());
             Assert.True(new LicenseService(Options(directory, "xyz789")).IsLicenseInstalled());
@@ -94,18 +94,18 @@ namespace C1Licensing.Tests
             var guid = Guid.NewGuid();
             var folder = Path.Combine(Sa3LicenseStore.Root, "products", code);
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, ".info"), $"<?xml version=\"1.0\" encoding=\"utf-8\"?><Product Name=\"Studio\" Code=\"{code}\" Guid=\"{guid:N}\" />");
+            File.WriteAllText(Path.Combine(folder, ".info"), $"<?xml version=\"1.0\" encoding=\"utf-8\"?><Product Name=\"Charts Suite\" Code=\"{code}\" Guid=\"{guid:N}\" />");
             var random = new Random(7);
             byte[] Bytes() { var bytes = new byte[256]; random.NextBytes(bytes); return bytes; }
             // An A2 licence for the built-in instance, so the signature check is reached and fails.
             File.WriteAllText(Path.Combine(folder, "TSV1234567890123456789.license"), $"A2;{code};7ae31a64;{Base32.ToBase32(Bytes())};{Base32.ToBase32(Bytes())}");
-            var product = new ProductType { Name = "Studio", Guid = guid.ToString(), Code = code, Version = "2024,2", LicenseFeature = new ProductLicenseDescriptor { Feature = "", Edition = "Enterprise" } };
+            var product = new ProductType { Name = "Charts Suite", Guid = guid.ToString(), Code = code, Version = "2024,2", LicenseFeature = new ProductLicenseDescriptor { Feature = "", Edition = "Enterprise" } };
             var options = new SA3Config { Products = new Dictionary<string, ProductType> { [code] = product }, VendorCode = "1F" };
 
             Assert.False(new LicenseService(options).IsLicenseValid());
             Assert.Equal(ActivationState.None, SA3LicenseChecker.GetDesignTimeLicense("", new Descriptor(code, guid)).State);
             var loaded = ProductManager.LoadProduct(code);
-            Assert.Equal("Studio", loaded.Name);
+            Assert.Equal("Charts Suite", loaded.Name);
             Assert.Equal(ActivationState.Invalid, Assert.Single(loaded.Licenses).State);
         }
 
@@ -117,7 +117,7 @@ namespace C1Licensing.Tests
                 Guid = guid;
             }
 
-            public override string ProductName => "Studio";
+            public override string ProductName => "Charts Suite";
 
             public override string Code { get; }
 
