@@ -48,7 +48,7 @@ namespace C1DataUsageCommon.Tests
         }
 
         [Fact]
-        public async Task WhereNothingListens_PushAndReachabilityThrow_AndFetchesComeBackEmpty()
+        public async Task WhereNothingListens_PushAndReachabilityThrow_AndFetchesReturnNull()
         {
             var blobs = new BlobContainerManager(new SourceSettings { SasUrl = "http://127.0.0.1:1/devstoreaccount1/usage?sv=2025-01-05&sig=none", BlobPath = "Batches" });
 
@@ -61,7 +61,7 @@ namespace C1DataUsageCommon.Tests
             Assert.Equal("Failed to upload data to Azure Blob Storage.", (await push).Message);
             Assert.Equal("Unable to reach Azure Blob Storage endpoint.", (await reach).Message);
             Assert.Null(await monthly);
-            Assert.Empty(await listed);
+            Assert.Null(await listed);
         }
     }
 }

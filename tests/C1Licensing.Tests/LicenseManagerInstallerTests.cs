@@ -42,7 +42,7 @@ namespace C1Licensing.Tests
         }
 
         [Fact]
-        public void GetSA3ExecutablePath_FallsBackToAnEarlierExtraction_WhenTheInstallFails()
+        public void GetSA3ExecutablePath_FallsBackToAnEarlierExtraction_WhenTheInstallFails_AndAFailedExtractionLeavesNoFolder()
         {
             var extracted = Path.Combine(Path.GetTempPath(), "SA3tempE_" + Guid.NewGuid().ToString("N"));
             var executable = Path.Combine(extracted, "tools", "sa3client");
@@ -52,6 +52,10 @@ namespace C1Licensing.Tests
 
             Assert.Equal(executable, installer.GetSA3ExecutablePath("sa3client"));
             Directory.Delete(extracted, true);
+
+            var leftovers = Directory.GetDirectories(Path.GetTempPath(), "SA3tempE_*");
+            Assert.ThrowsAny<Exception>(() => installer.GetSA3ExecutablePath("sa3client"));
+            Assert.Equal(leftovers, Directory.GetDirectories(Path.GetTempPath(), "SA3tempE_*"));
         }
     }
 }

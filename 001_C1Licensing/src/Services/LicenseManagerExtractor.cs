@@ -53,9 +53,22 @@ namespace C1.Licensing.Services
             {
                 Unzip(zipPath, dllTempPath);
             }
+            catch
+            {
+                // A failed extraction may leave part of the files; drop them so no later call reuses them
+                try
+                {
+                    Directory.Delete(dllTempPath, true);
+                }
+                catch
+                {
+                    /* ignore */
+                }
+                throw;
+            }
             finally
             {
-                // 5. Clean up the *payload* folder, keep dllTempPath
+                // 5. Clean up the *payload* folder, keep dllTempPath once extracted
                 try
                 {
                     Directory.Delete(tempZipDir, true);

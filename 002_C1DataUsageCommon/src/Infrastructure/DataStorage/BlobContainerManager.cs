@@ -96,8 +96,8 @@ namespace C1DataUsageCommon.Infrastructure.DataStorage
         }
 
         /// <summary>
-        /// Listing errors are logged and whatever was gathered so far is returned, so a partial
-        /// list looks like success.
+        /// Listing errors are logged and null is returned, so a partial list never looks like
+        /// success; an empty list means nothing matches.
         /// </summary>
         public async Task<List<string>> FetchBlobsByPrefixAsync(string prefix)
         {
@@ -120,6 +120,7 @@ namespace C1DataUsageCommon.Infrastructure.DataStorage
             catch (Exception ex)
             {
                 Console.WriteLine($"Error listing blobs with prefix {prefix}: {ex.Message}");
+                return null;
             }
             return blobNames;
         }
