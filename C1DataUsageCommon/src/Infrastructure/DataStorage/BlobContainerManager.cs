@@ -192,7 +192,7 @@ namespace C1DataUsageCommon.Infrastructure.DataStorage
 
                     // Any status code is cast even if it is not defined in the enum; those fall to
                     // default.
-                    RepoHealthStatus status = (RepoHealthStatus)(int)response.StatusCode;
+                    RepoHealthStatus status = (RepoHealthStatus)response.StatusCode;
 
                     return IsValidForUpload(status);
                 }

@@ -62,22 +62,21 @@ namespace C1DataUsageCommon.Infrastructure.DataStorage
             }
         }
         /// <summary>
-        /// dirPath is the full file path, not a folder; an existing file is replaced.
+        /// An existing file is replaced.
         /// </summary>
-        public Task<bool> PushAsync(string payload, string dirPath)
+        public Task<bool> PushAsync(string payload, string filePath)
         {
             try
             {
                 // 1. Define path and ensure directory exists
-                string fileName = dirPath;
-                string directory = Path.GetDirectoryName(fileName);
+                string directory = Path.GetDirectoryName(filePath);
                 if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }
 
                 // Synchronous write despite the Task return type.
-                File.WriteAllText(fileName, payload);
+                File.WriteAllText(filePath, payload);
 
                 return Task.FromResult(true);
             }

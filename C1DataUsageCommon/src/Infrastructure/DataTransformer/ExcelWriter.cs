@@ -28,7 +28,7 @@ namespace C1DataUsageCommon.Infrastructure.DataTransformer
                 if (data != null && data.Any())
                 {
                     // ClosedXML's InsertTable handles dynamic typing efficiently
-                    var table = worksheet.Cell(1, 1).InsertTable(data, sheetName, true);
+                    worksheet.Cell(1, 1).InsertTable(data, sheetName, true);
                     
                     worksheet.Columns().AdjustToContents();
                 }
