@@ -70,7 +70,7 @@ namespace C1.Licensing.LicensingSystems.SA3.LicenseChecker
                 sw.WriteLine(string.Format("Executing Assembly: {0}", GetAssemblyName(Assembly.GetExecutingAssembly())));
 
                 sw.WriteLine(new string('-', 80));
-                sw.WriteLine(string.Format("Loaded Licenses", new object[0]));
+                sw.WriteLine("Loaded Licenses");
                 foreach (var license in licenses)
                 {
                     sw.WriteLine(string.Format("{0}, State={1}, Trial={2}, Expired={3}, Native={4}",
